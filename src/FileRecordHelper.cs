@@ -252,7 +252,7 @@ namespace Gardenor.Common.Helpers
                             // is the total file size.
                             header.FileSize = (uint)FileStream.Position;
                             header.FrameCount = (uint)index;
-                            header.Fps = 0;
+                            header.Fps = double.NaN;
 
                             // The check runs before the rewrite, so an inconsistent header is
                             // never written back; the finally block still closes the stream.
