@@ -140,7 +140,7 @@ namespace Gardenor.Common.Helpers
         /// <param name="extension">Extension of the file (max. 3 bytes).</param>
         public FileRecordHelper(string extension)
         {
-            this.extension = FileRecordHelper<DataInformation, FrameData>.GetExtension(extension);
+            this.extension = GetExtension(extension);
             isDisposed = false;
         }
 
@@ -173,12 +173,12 @@ namespace Gardenor.Common.Helpers
 
                         // A file shorter than the header cannot be parsed, so it is rejected
                         // before any read.
-                        if (fileSize < FileRecordHelper<DataInformation, FrameData>.headerSize)
+                        if (fileSize < headerSize)
                             throw new Exception("File size checking failed.");
 
-                        byte[] headerBlock = new byte[FileRecordHelper<DataInformation, FrameData>.headerSize];
+                        byte[] headerBlock = new byte[headerSize];
 
-                        FileStream.Read(headerBlock, 0, FileRecordHelper<DataInformation, FrameData>.headerSize);
+                        FileStream.Read(headerBlock, 0, headerSize);
                         header = StructureHelper.BytesToStructure<Header>(headerBlock);
 
                         if (!CheckHeader())
@@ -202,7 +202,7 @@ namespace Gardenor.Common.Helpers
                         defaultHeader.DateTime = System.DateTime.Now.Ticks;
                         defaultHeader.FrameCount = 0;
                         defaultHeader.Fps = double.NaN;
-                        defaultHeader.FileSize = (uint)FileRecordHelper<DataInformation, FrameData>.headerSize;
+                        defaultHeader.FileSize = (uint)headerSize;
 
                         header = defaultHeader;
                         
@@ -337,7 +337,7 @@ namespace Gardenor.Common.Helpers
 
             // The offset is computed from the header's DataOffset, so it stays correct even if a
             // future header size differs from this build's.
-            FileStream.Seek(header.DataOffset + FileRecordHelper<DataInformation, FrameData>.frameSize * index, SeekOrigin.Begin);
+            FileStream.Seek(header.DataOffset + frameSize * index, SeekOrigin.Begin);
             this.index = index;
 
             ReadNext(out data);
@@ -447,10 +447,10 @@ namespace Gardenor.Common.Helpers
 
             // The header is only valid when the data region holds exactly FrameCount whole frames;
             // e.g. offset 40, 10 frames of 16 bytes gives a required FileSize of 200.
-            if (header.DataOffset + header.FrameCount * FileRecordHelper<DataInformation, FrameData>.frameSize != header.FileSize)
+            if (header.DataOffset + header.FrameCount * frameSize != header.FileSize)
                 return false;
 
-            if (header.DataOffset < FileRecordHelper<DataInformation, FrameData>.headerSize)
+            if (header.DataOffset < headerSize)
                 return false;
 
             return true;
