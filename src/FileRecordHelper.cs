@@ -65,7 +65,7 @@ namespace Gardenor.Common.Helpers
         /// <summary>
         /// Represents the file's header.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, Pack = 1)]
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct Header
         {
             /// <summary>
